@@ -1,0 +1,4 @@
+using System.Text.Json;
+using iCleaner.Models;
+
+namespace iCleaner.Services;

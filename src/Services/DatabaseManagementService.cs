@@ -1,0 +1,4 @@
+using iCleaner.Models;
+using Microsoft.Data.Sqlite;
+
+namespace iCleaner.Services;

@@ -1,0 +1,5 @@
+using System.Management;
+using iCleaner.Models;
+using Microsoft.Win32;
+
+namespace iCleaner.Services;

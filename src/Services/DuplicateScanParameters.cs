@@ -1,0 +1,3 @@
+using iCleaner.Models;
+
+namespace iCleaner.Services;

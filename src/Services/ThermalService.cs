@@ -1,0 +1,5 @@
+using System.Management;
+using iCleaner.Models;
+using LibreHardwareMonitor.Hardware;
+
+namespace iCleaner.Services;
