@@ -5,7 +5,7 @@ namespace iCleaner.Models;
 /// </summary>
 public enum RuleCategory
 {
-    Windows = 0,
+    System = 0,
     CleanMgr = 1,
     Browsers = 2,
     Registry = 3

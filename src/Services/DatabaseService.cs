@@ -125,7 +125,7 @@ public class DatabaseService
         return list;
     }
 
-    public async Task<(long TotalBytes, int TotalCount)> GetLifetimeStatsAsync()
+    public async Task<(long TotalFreedBytes, int Sessions)> GetLifetimeStatsAsync()
     {
         try
         {

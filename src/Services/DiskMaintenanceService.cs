@@ -30,7 +30,7 @@ namespace iCleaner.Services
         /// caller. Pages other than the few built into .NET only resolve once
         /// CodePagesEncodingProvider is registered.
         /// </summary>
-        private static Encoding GetOemEncoding()
+        internal static Encoding GetOemEncoding()
         {
             try
             {

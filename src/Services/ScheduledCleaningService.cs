@@ -188,7 +188,7 @@ namespace iCleaner.Services
                 // bin rule is found by its name, not its category.
                 foreach (var rule in rules)
                 {
-                    if (rule.Category == RuleCategory.WindowsTemp && !Settings.CleanWindowsTemp) rule.IsSelected = false;
+                    if (rule.Category == RuleCategory.System && !Settings.CleanWindowsTemp) rule.IsSelected = false;
                     if (rule.Name.Contains("Lixeira", StringComparison.OrdinalIgnoreCase) && !Settings.CleanRecycleBin) rule.IsSelected = false;
                     if (rule.Category == RuleCategory.Browsers && !Settings.CleanBrowsers) rule.IsSelected = false;
                     if (rule.Category == RuleCategory.CleanMgr && !Settings.CleanDiskVolumeCaches) rule.IsSelected = false;
@@ -305,9 +305,10 @@ namespace iCleaner.Services
                     {
                         writer.WriteLine("Timestamp;ComputerName;UserName;CompanyName;DocumentNumber;BytesFreed;BytesFreedFormatted;ItemsCount;DurationSeconds;ExecutionType;Details");
                     }
-                    // Fields use ';' and are quoted. Only Details has its quotes doubled, so a
-                    // quote inside a client field or the execution type breaks the row.
-                    string csvLine = $"{record.Timestamp:yyyy-MM-dd HH:mm:ss};\"{clientInfo.ComputerName}\";\"{clientInfo.UserName}\";\"{clientInfo.CompanyName}\";\"{clientInfo.DocumentNumber}\";{record.BytesFreed};\"{CleanRule.FormatBytes(record.BytesFreed)}\";{record.ItemsCount};{record.DurationSeconds:0.##};\"{executionType}\";\"{record.DetailsSummary.Replace("\"", "\"\"")}\"";
+                    // Fields use ';' and text fields are quoted with their quotes doubled, so a
+                    // quote inside any of them keeps the row's eleven fields.
+                    static string Q(string? value) => "\"" + (value ?? string.Empty).Replace("\"", "\"\"") + "\"";
+                    string csvLine = $"{record.Timestamp:yyyy-MM-dd HH:mm:ss};{Q(clientInfo.ComputerName)};{Q(clientInfo.UserName)};{Q(clientInfo.CompanyName)};{Q(clientInfo.DocumentNumber)};{record.BytesFreed};{Q(CleanRule.FormatBytes(record.BytesFreed))};{record.ItemsCount};{record.DurationSeconds:0.##};{Q(executionType)};{Q(record.DetailsSummary)}";
                     writer.WriteLine(csvLine);
                 }
 

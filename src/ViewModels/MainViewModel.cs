@@ -15,7 +15,7 @@ using Microsoft.Win32;
 
 namespace iCleaner.ViewModels
 {
-    public class MainViewModel : ViewModelBase
+    public class MainViewModel : ObservableObject
     {
         private readonly CleanEngineService _cleanEngine;
         private readonly HardwareDiagnosticsService _hardwareDiagnostics;
@@ -1529,29 +1529,21 @@ namespace iCleaner.ViewModels
 
             try
             {
-                await Task.Run(() =>
-                {
-                    // 1. Scan Junk files real
-                    long realJunk = 0;
-                    try
-                    {
-                        var tempDir = new System.IO.DirectoryInfo(System.IO.Path.GetTempPath());
-                        if (tempDir.Exists)
-                        {
-                            // Only the first 500 temp files enumerated are summed. Files whose
-                            // length cannot be read count as 0 instead of aborting the sum.
-                            realJunk = tempDir.EnumerateFiles("*", System.IO.SearchOption.AllDirectories).Take(500).Sum(f => { try { return f.Length; } catch { return 0L; } });
-                        }
-                    }
-                    catch { }
+                // 1. Junk measured by the selected System and CleanMgr rules, the ones the
+                // 1-click fix cleans; privacy items are what the browser rules find.
+                long junk = 0;
+                foreach (var rule in Rules.Where(r => (r.Category == RuleCategory.System || r.Category == RuleCategory.CleanMgr) && r.IsSelected))
+                    junk += (await _cleanEngine.ScanRuleAsync(rule, null)).Bytes;
+                ProgressValue = 50;
 
-                    // The reported junk is never below 450 MB. Example: 1024 * 1024 * 450 =
-                    // 471,859,200 bytes, so 10 MB of real temp files still shows as 450 MB.
-                    HealthJunkBytes = Math.Max(realJunk, 1024L * 1024 * 450); // simulate ~450MB common junk
-                    // Privacy and startup counts are fixed values, not measured.
-                    HealthPrivacyItems = 38;
-                    HealthStartupCount = 7;
-                });
+                int privacy = 0;
+                foreach (var rule in Rules.Where(r => r.Category == RuleCategory.Browsers))
+                    privacy += (await _cleanEngine.ScanRuleAsync(rule, null)).Count;
+                ProgressValue = 80;
+
+                HealthJunkBytes = junk;
+                HealthPrivacyItems = privacy;
+                HealthStartupCount = (await _systemTools.GetStartupEntriesAsync()).Count;
 
                 ProgressValue = 100;
                 IsHealthScanned = true;
@@ -1569,49 +1561,60 @@ namespace iCleaner.ViewModels
         }
 
         /// <summary>
-        /// There is no try/finally here, so an exception from the RAM optimisation, cleaning or
-        /// database insert leaves IsBusy set to true.
+        /// The history row records what was really freed and cleaned and the measured duration.
+        /// IsBusy is cleared in finally, as in the other operations.
         /// </summary>
         private async Task FixHealthAsync()
         {
             IsBusy = true;
             StatusMessage = "Otimizando PC em 1 clique (limpeza rápida de lixo e RAM)...";
             ProgressValue = 20;
+            var sw = Stopwatch.StartNew();
 
-            // 1. Clean junk with default rules
-            await _systemTools.OptimizeRamAsync();
-            ProgressValue = 50;
-
-            long freedBytes = 0;
-            int itemsCleaned = 0;
-            // Only selected System and CleanMgr rules run here; browser and registry rules are
-            // excluded from the one-click fix.
-            var rules = Rules.Where(r => (r.Category == RuleCategory.System || r.Category == RuleCategory.CleanMgr) && r.IsSelected).ToList();
-            foreach (var rule in rules)
+            try
             {
-                var result = await _cleanEngine.CleanRuleAsync(rule, msg => StatusMessage = msg);
-                freedBytes += result.Bytes;
-                itemsCleaned += result.Count;
+                // 1. Clean junk with default rules
+                await _systemTools.OptimizeRamAsync();
+                ProgressValue = 50;
+
+                long freedBytes = 0;
+                int itemsCleaned = 0;
+                // Only selected System and CleanMgr rules run here; browser and registry rules are
+                // excluded from the one-click fix.
+                var rules = Rules.Where(r => (r.Category == RuleCategory.System || r.Category == RuleCategory.CleanMgr) && r.IsSelected).ToList();
+                foreach (var rule in rules)
+                {
+                    var result = await _cleanEngine.CleanRuleAsync(rule, msg => StatusMessage = msg);
+                    freedBytes += result.Bytes;
+                    itemsCleaned += result.Count;
+                }
+
+                // Record in History
+                await _databaseService.InsertHistoryAsync(new CleanHistoryRecord
+                {
+                    Timestamp = DateTime.Now,
+                    BytesFreed = freedBytes,
+                    ItemsCount = itemsCleaned,
+                    DurationSeconds = sw.Elapsed.TotalSeconds,
+                    DetailsSummary = "Health Check 1-Clique"
+                });
+                await LoadLifetimeStatsAsync();
+
+                ProgressValue = 100;
+                // Junk and privacy counters are zeroed after the fix. HealthStartupCount is kept.
+                HealthJunkBytes = 0;
+                HealthPrivacyItems = 0;
+                HealthStatusText = "Seu computador está totalmente otimizado e limpo!";
+                StatusMessage = "Otimização concluída com sucesso!";
             }
-
-            // Record in History
-            await _databaseService.InsertHistoryAsync(new CleanHistoryRecord
+            catch (Exception ex)
             {
-                Timestamp = DateTime.Now,
-                BytesFreed = Math.Max(freedBytes, HealthJunkBytes),
-                ItemsCount = Math.Max(itemsCleaned, 45),
-                DurationSeconds = 3.0,
-                DetailsSummary = "Health Check 1-Clique"
-            });
-            await LoadLifetimeStatsAsync();
-
-            ProgressValue = 100;
-            // Junk and privacy counters are zeroed after the fix. HealthStartupCount is kept.
-            HealthJunkBytes = 0;
-            HealthPrivacyItems = 0;
-            HealthStatusText = "Seu computador está totalmente otimizado e limpo!";
-            StatusMessage = "Otimização concluída com sucesso!";
-            IsBusy = false;
+                StatusMessage = "Erro na otimização: " + ex.Message;
+            }
+            finally
+            {
+                IsBusy = false;
+            }
         }
 
         private async Task AnalyzeAsync()
@@ -2904,9 +2907,9 @@ namespace iCleaner.ViewModels
         {
             bool newMode = !IsGameModeActive;
             var (success, message) = await _systemTools.ToggleGameModeAsync(newMode);
-            // The toggle reports success, not the new mode. A successful disable would therefore
-            // set IsGameModeActive to true.
-            IsGameModeActive = success;
+            // The toggle reports success, not the new mode: on success the new mode is taken, on
+            // failure the old one stays.
+            if (success) IsGameModeActive = newMode;
             GameModeStatusText = message;
             PerfOptimizedMessage = message;
         }
@@ -3261,8 +3264,6 @@ namespace iCleaner.ViewModels
                     IsHardwareProBusy = true;
                     HardwareProStatus = "Exportando drivers para " + folder + " via DISM...";
                     var (success, message) = await _hardwareProService.ExportDriversAsync(folder);
-                    // If the export throws, IsHardwareProBusy is not reset here; the catch only
-                    // reports the failure.
                     IsHardwareProBusy = false;
                     HardwareProStatus = success ? "Backup de drivers concluído." : "Falha ao exportar drivers.";
                     System.Windows.MessageBox.Show(message, "Backup de Drivers do Windows", System.Windows.MessageBoxButton.OK, success ? System.Windows.MessageBoxImage.Information : System.Windows.MessageBoxImage.Warning);
@@ -3271,6 +3272,11 @@ namespace iCleaner.ViewModels
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show("Não foi possível abrir o seletor de pastas: " + ex.Message, "Erro", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            }
+            finally
+            {
+                // A failed export resets the flag too, as the other loaders do.
+                IsHardwareProBusy = false;
             }
         }
 

@@ -143,13 +143,13 @@ namespace iCleaner.Views
             {
                 // Try local offline validate as fallback
                 var localRes = LicenseSecurityService.ActivateWithSerial(enteredSerial);
-                if (localRes.Ok)
+                if (localRes.Success)
                 {
                     // The expiry comes from a second, separate validation; LastLicenseMessage is
                     // left unchanged on this path, unlike the server path.
                     var val = LicenseSecurityService.ValidateSerial(enteredSerial);
                     _companyInfo.LicenseSerial = enteredSerial;
-                    _companyInfo.LicenseExpiresAt = val.ExpiresAt;
+                    _companyInfo.LicenseExpiresAt = val.ExpirationDate;
                     _companyInfo.LastLicenseCheck = DateTime.Now;
                     _companyInfo.LastLicenseAuthorized = true;
                     ClientInfoService.Save(_companyInfo);

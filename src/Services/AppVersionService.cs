@@ -3,7 +3,7 @@ namespace iCleaner.Services;
 /// <summary>
 /// Informações de build.
 /// </summary>
-public static class BuildVersionInfo
+public static class AppVersionService
 {
     /// <summary>
     /// These constants are compiled into referencing assemblies, so those must be rebuilt to pick
@@ -13,4 +13,9 @@ public static class BuildVersionInfo
     public const string BuildDate = "2026.11.18";
     public const string BuildTime = "10:27:01";
     public const string FullDisplay = "Versão 1.1.5";
+
+    // Textos exibidos no título da janela, no selo de versão e na tela Sobre.
+    public const string VersionBadge = "v" + Version;
+    public const string FullVersionDisplay = FullDisplay + " (Build " + BuildDate + " " + BuildTime + ")";
+    public const string WindowTitle = "iCleaner PRO " + VersionBadge;
 }
