@@ -3220,7 +3220,9 @@ namespace iCleaner.ViewModels
                 // Update Battery
                 HardwareBatteryInfo = await batteryTask;
 
-                // Analyze Bottleneck
+                // Analyze Bottleneck with names read from the machine: until the Hardware tab has
+                // loaded HardwareInfo it holds the "Carregando..." placeholders.
+                if (HardwareInfo.CpuName == "Carregando...") await LoadHardwareInfoAsync();
                 string cpuName = HardwareInfo?.CpuName ?? "";
                 string gpuName = HardwareInfo?.GpuName ?? "";
                 HardwareBottleneck = _hardwareProService.AnalyzeBottleneck(cpuName, gpuName);
