@@ -141,15 +141,19 @@ public static class ClientInfoService
     /// </summary>
     public static void Save(ClientCompanyInfo info)
     {
-        // The outer catch discards any failure creating the folder or writing the shared file, so
-        // callers never see a save error and the local file and registry are then not written
-        // either.
+        // Each store is written on its own: a shared folder or file this user cannot write is
+        // skipped, and the local file and registry are still written. Callers never see a save
+        // error.
         try
         {
-            if (!Directory.Exists(CommonDataDir))
+            try
             {
-                Directory.CreateDirectory(CommonDataDir);
+                if (!Directory.Exists(CommonDataDir))
+                {
+                    Directory.CreateDirectory(CommonDataDir);
+                }
             }
+            catch { }
 
             // Garante atualização forçada do registro de versão
             info.InstalledVersion = AppVersionService.Version;
@@ -157,7 +161,7 @@ public static class ClientInfoService
             // Atualiza o arquivo JSON compartilhado no ProgramData
             var jsonOptions = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
             var json = System.Text.Json.JsonSerializer.Serialize(info, jsonOptions);
-            File.WriteAllText(CommonConfigPath, json);
+            try { File.WriteAllText(CommonConfigPath, json); } catch { }
 
             // Também escreve localmente caso a instalação tenha falhado
             try { File.WriteAllText(LocalConfigPath, json); } catch { }

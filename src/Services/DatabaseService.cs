@@ -14,10 +14,11 @@ using iCleaner.Models;
 public class DatabaseService
 {
     /// <summary>
-    /// Every method opens and disposes its own connection from this string, and no connection is
-    /// held between calls.
+    /// Every method opens and disposes its own connection from this string; only the in-memory
+    /// fallback holds one more connection, which keeps its database alive between calls.
     /// </summary>
     private readonly string _connectionString;
+    private readonly SqliteConnection? _memoryKeeper;
 
     public DatabaseService()
     {
@@ -34,9 +35,16 @@ public class DatabaseService
         }
         catch
         {
-            // If setting up the folder or path fails, the service falls back to an in-memory
-            // database so construction never throws.
-            _connectionString = "Data Source=:memory:";
+            // If setting up the folder or path fails, the service falls back to a shared
+            // in-memory database for this session, so construction never throws.
+            _connectionString = "Data Source=icleaner_history;Mode=Memory;Cache=Shared";
+            try
+            {
+                _memoryKeeper = new SqliteConnection(_connectionString);
+                _memoryKeeper.Open();
+                InitializeDatabase();
+            }
+            catch { }
         }
     }
 

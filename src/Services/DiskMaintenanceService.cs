@@ -117,15 +117,23 @@ namespace iCleaner.Services
                     string name = obj["FriendlyName"]?.ToString() ?? "";
                     if (mt == 4 || name.Contains("SSD", StringComparison.OrdinalIgnoreCase) || name.Contains("NVMe", StringComparison.OrdinalIgnoreCase))
                     {
-                        ssds.Add("C:");
+                        // The disk's DeviceId is its disk number; the letters of its partitions
+                        // are the volumes that sit on the solid-state disk.
+                        using var parts = new ManagementObjectSearcher(@"Root\Microsoft\Windows\Storage", $"SELECT DriveLetter FROM MSFT_Partition WHERE DiskNumber = {Convert.ToUInt32(obj["DeviceId"])}");
+                        foreach (var part in parts.Get())
+                        {
+                            char letter = Convert.ToChar(part["DriveLetter"] ?? '\0');
+                            if (char.IsLetter(letter)) ssds.Add(letter + ":");
+                        }
                     }
                 }
             }
             catch
             {
+                // Without the storage namespace the media is unknown; C: keeps the /O
+                // optimization, which suits either kind of disk.
                 ssds.Add("C:");
             }
-            if (ssds.Count == 0) ssds.Add("C:");
             return ssds;
         }
 
@@ -187,9 +195,15 @@ namespace iCleaner.Services
                     };
 
                     using var process = Process.Start(psi);
-                    // Waits at most 120000 ms, which is 2 minutes. If cleanmgr is still running
-                    // after that, it is left running and this method returns.
-                    process?.WaitForExit(120000);
+                    // Waits at most 120000 ms, which is 2 minutes. A cleanmgr still running after
+                    // that is left running, and it or an error exit code is not reported as done.
+                    bool finished = process != null && process.WaitForExit(120000);
+                    if (!finished || process!.ExitCode != 0)
+                    {
+                        sb.AppendLine(finished ? $"cleanmgr terminou com código de saída: {process!.ExitCode}" : "cleanmgr ainda em execução após 2 minutos; a limpeza continua em segundo plano.");
+                        onProgress?.Invoke("Limpeza de Disco não concluída.");
+                        return (false, sb.ToString());
+                    }
 
                     sb.AppendLine("Limpeza de Disco concluída com sucesso!");
                     sb.AppendLine("Arquivos temporários do sistema, miniaturas, caches e logs do Windows foram higienizados.");
@@ -255,18 +269,19 @@ namespace iCleaner.Services
                     };
 
                     using var process = new Process { StartInfo = psi };
-                    // The data handlers run on thread-pool threads, not the caller's thread. The
-                    // onProgress callback must therefore marshal to the UI thread itself. An empty
-                    // or null line marks end of stream or a blank line, and is skipped.
+                    // The data handlers run on thread-pool threads, not the caller's thread, and
+                    // the two streams at the same time, so the log is appended under a lock. The
+                    // onProgress callback must marshal to the UI thread itself. An empty or null
+                    // line marks end of stream or a blank line, and is skipped.
                     process.OutputDataReceived += (s, e) => { 
                         if (!string.IsNullOrEmpty(e.Data)) {
-                            sb.AppendLine(e.Data);
+                            lock (sb) sb.AppendLine(e.Data);
                             onProgress?.Invoke(e.Data);
                         }
                     };
                     process.ErrorDataReceived += (s, e) => { 
                         if (!string.IsNullOrEmpty(e.Data)) {
-                            sb.AppendLine("[ALERTA] " + e.Data);
+                            lock (sb) sb.AppendLine("[ALERTA] " + e.Data);
                             onProgress?.Invoke("[ALERTA] " + e.Data);
                         }
                     };
@@ -277,8 +292,9 @@ namespace iCleaner.Services
                     // process while WaitForExit is waiting.
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
-                    // Waits at most 300000 ms, which is 5 minutes, for chkdsk.
-                    process.WaitForExit(300000);
+                    // Waits for chkdsk to end, however long a large volume takes, and for the
+                    // last redirected lines to be read.
+                    process.WaitForExit();
 
                     sb.AppendLine($"\n----------------------------------------------------------");
                     sb.AppendLine($"Scandisk finalizado com código de saída: {process.ExitCode}");
@@ -333,22 +349,23 @@ namespace iCleaner.Services
                     using var process = new Process { StartInfo = psi };
                     process.OutputDataReceived += (s, e) => { 
                         if (!string.IsNullOrEmpty(e.Data)) {
-                            sb.AppendLine(e.Data);
+                            lock (sb) sb.AppendLine(e.Data);
                             onProgress?.Invoke(e.Data);
                         }
                     };
                     // Defrag error lines go only into the log, not to onProgress.
                     process.ErrorDataReceived += (s, e) => { 
                         if (!string.IsNullOrEmpty(e.Data)) {
-                            sb.AppendLine("[AVISO] " + e.Data);
+                            lock (sb) sb.AppendLine("[AVISO] " + e.Data);
                         }
                     };
 
                     process.Start();
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
-                    // Waits at most 300000 ms, which is 5 minutes, for defrag.
-                    process.WaitForExit(300000);
+                    // Waits for defrag to end, however long a full defragmentation takes, and for
+                    // the last redirected lines to be read.
+                    process.WaitForExit();
 
                     sb.AppendLine($"\n----------------------------------------------------------");
                     sb.AppendLine(isSsd ? "Otimização TRIM concluída! Células de memória flash sincronizadas." : "Desfragmentação concluída! Arquivos e blocos contíguos reorganizados.");
@@ -396,21 +413,29 @@ namespace iCleaner.Services
                     using var process = new Process { StartInfo = psi };
                     process.OutputDataReceived += (s, e) => { 
                         if (!string.IsNullOrEmpty(e.Data)) {
-                            sb.AppendLine(e.Data);
+                            lock (sb) sb.AppendLine(e.Data);
                             onProgress?.Invoke(e.Data);
+                        }
+                    };
+
+                    process.ErrorDataReceived += (s, e) => { 
+                        if (!string.IsNullOrEmpty(e.Data)) {
+                            lock (sb) sb.AppendLine("[AVISO] " + e.Data);
                         }
                     };
 
                     process.Start();
                     process.BeginOutputReadLine();
-                    // Analysis waits at most 120000 ms, which is 2 minutes.
-                    process.WaitForExit(120000);
+                    process.BeginErrorReadLine();
+                    // Analysis waits at most 120000 ms, which is 2 minutes; one still running then,
+                    // or one that ends with an error code, is not reported as done.
+                    bool analyzed = process.WaitForExit(120000) && process.ExitCode == 0;
 
                     sb.AppendLine($"\n----------------------------------------------------------");
-                    sb.AppendLine($"Análise de fragmentação concluída!");
-                    onProgress?.Invoke("Análise de fragmentação concluída!");
+                    sb.AppendLine(analyzed ? "Análise de fragmentação concluída!" : "Análise de fragmentação não concluída.");
+                    onProgress?.Invoke(analyzed ? "Análise de fragmentação concluída!" : "Análise de fragmentação não concluída.");
 
-                    return (true, sb.ToString());
+                    return (analyzed, sb.ToString());
                 }
                 catch (Exception ex)
                 {

@@ -400,10 +400,14 @@ namespace iCleaner.Services
                         _ => "Operacional"
                     };
 
-                    // Health is derived from the current charge, not from capacity wear, so it
-                    // changes as the battery drains.
-                    info.BatteryHealthText = info.BatteryChargePercent >= 80 ? "Excelente (100% Saudável)" :
-                                             info.BatteryChargePercent >= 50 ? "Boa" :
+                    // Health is derived from capacity wear: the full-charge capacity as a share of
+                    // the designed one, not the current charge. Without both readings it is unknown.
+                    long designed = HardwareProService.ReadWmiLong("BatteryStaticData", "DesignedCapacity");
+                    long fullCharge = HardwareProService.ReadWmiLong("BatteryFullChargedCapacity", "FullChargedCapacity");
+                    long capacityPercent = designed > 0 && fullCharge > 0 ? fullCharge * 100 / designed : -1;
+                    info.BatteryHealthText = capacityPercent < 0 ? "Indisponível" :
+                                             capacityPercent >= 80 ? "Excelente (100% Saudável)" :
+                                             capacityPercent >= 50 ? "Boa" :
                                              "Atenção (Desgaste)";
                     break;
                 }
@@ -510,8 +514,9 @@ namespace iCleaner.Services
                     else if (healthStatus == 2) { healthDesc = "Crítico"; healthDetail = "Falha Iminente (Substituir)"; colorHex = "#EF4444"; percentage = 32; }
                     else { healthDesc = "Saudável"; healthDetail = "Operação Normal"; colorHex = "#10B981"; percentage = 100; }
 
-                    // Simulate physical disk temperature baseline
-                    double tempReal = mediaType == 4 ? 36.0 : 34.0; // SSDs run hotter, HDDs run cooler
+                    // No temperature until the reliability counter below reads one: 0 keeps the
+                    // disk out of the thermal zones and the text shows "—".
+                    double tempReal = 0;
 
                     // Drive Letter mapping
                     string associatedDrives = driveMap.TryGetValue(deviceId, out var driveLetters) ? $"Unidade: {driveLetters}" : string.Empty;
@@ -529,7 +534,7 @@ namespace iCleaner.Services
                         DeviceId = $"Disco #{deviceId}",
                         AssociatedDrives = associatedDrives,
                         TemperatureC = tempReal,
-                        TemperatureFormatted = $"{tempReal:0} °C"
+                        TemperatureFormatted = "—"
                     });
                 }
             }
@@ -559,12 +564,11 @@ namespace iCleaner.Services
                         int percentage = isHealthy ? 100 : 65;
                         string mediaType = iface.Contains("USB", StringComparison.OrdinalIgnoreCase) ? "Armazenamento USB" : "HD / SSD";
 
-                        double tempReal = model.Contains("SSD", StringComparison.OrdinalIgnoreCase) ? 36.0 : 34.0;
+                        double tempReal = 0;
 
-                        string diskIndexStr = diskIndex.ToString();
-                        // This assumes enumeration order equals the disk number. The disk map is
-                        // keyed by number, so a different order attaches letters to the wrong
-                        // disk.
+                        // The disk map is keyed by disk number, which Win32_DiskDrive gives as Index;
+                        // the enumeration order is used only when Index is missing.
+                        string diskIndexStr = mo["Index"]?.ToString() ?? diskIndex.ToString();
                         string associatedDrives = driveMap.TryGetValue(diskIndexStr, out var driveLetters) ? $"Unidade: {driveLetters}" : string.Empty;
 
                         info.PhysicalDisks.Add(new PhysicalDiskHealthItem
@@ -580,7 +584,7 @@ namespace iCleaner.Services
                             DeviceId = deviceId.Replace(@"\\.\", ""),
                             AssociatedDrives = associatedDrives,
                             TemperatureC = tempReal,
-                            TemperatureFormatted = $"{tempReal:0} °C"
+                            TemperatureFormatted = "—"
                         });
                         diskIndex++;
                     }
@@ -598,16 +602,15 @@ namespace iCleaner.Services
                     if (!string.IsNullOrWhiteSpace(devId))
                     {
                         // The candidate forms cover both "Disco #N" from the storage path and the
-                        // raw Win32_DiskDrive id from the fallback. Because of the EndsWith(devId)
-                        // test, id "1" also matches "Disco #11" or "PHYSICALDRIVE1", and the first
-                        // disk in list order wins.
-                        var matchingDisk = info.PhysicalDisks.FirstOrDefault(d => d.DeviceId == devId || d.DeviceId == "Disco #" + devId || d.DeviceId.EndsWith("#" + devId) || d.DeviceId.EndsWith(devId));
+                        // raw "PHYSICALDRIVEN" id from the Win32_DiskDrive fallback. Only whole ids
+                        // match, so id "1" never matches "Disco #11".
+                        var matchingDisk = info.PhysicalDisks.FirstOrDefault(d => d.DeviceId == devId || d.DeviceId == "Disco #" + devId || d.DeviceId.Equals("PHYSICALDRIVE" + devId, StringComparison.OrdinalIgnoreCase));
                         if (matchingDisk != null)
                         {
                             // 1. Read real temperature if available
                             var tempObj = mo["Temperature"];
-                            // Only readings strictly between 0 and 100 °C replace the placeholder
-                            // baseline set earlier.
+                            // Only readings strictly between 0 and 100 °C replace the "—"
+                            // placeholder set earlier.
                             if (tempObj != null && double.TryParse(tempObj.ToString(), out var tempC) && tempC > 0 && tempC < 100)
                             {
                                 matchingDisk.TemperatureC = tempC;
@@ -963,8 +966,8 @@ namespace iCleaner.Services
                     try
                     {
                         // Probes whether the drive root is writable. If it is not, the test falls
-                        // back to a Temp folder on the same drive, and then to the user temp path,
-                        // which may lie on another drive.
+                        // back to a Temp folder on the same drive, and then to the user temp path
+                        // only when that lies on this drive; otherwise the drive is not tested.
                         using (var _ = new FileStream(testFile, FileMode.Create, FileAccess.Write)) { }
                         File.Delete(testFile);
                     }
@@ -978,6 +981,7 @@ namespace iCleaner.Services
                         }
                         catch
                         {
+                            if (!string.Equals(Path.GetPathRoot(Path.GetTempPath()), rootDir, StringComparison.OrdinalIgnoreCase)) return -1.0;
                             testFile = Path.Combine(Path.GetTempPath(), $"icleaner_bench_{Guid.NewGuid():N}.tmp");
                         }
                     }
@@ -1018,9 +1022,8 @@ namespace iCleaner.Services
                     }
                     catch
                     {
-                        // Any I/O failure records a fixed 120 MB/s rather than dropping the drive
-                        // from the average.
-                        return 120.0;
+                        // Any I/O failure marks the drive as not tested (-1).
+                        return -1.0;
                     }
                     finally
                     {
@@ -1028,6 +1031,8 @@ namespace iCleaner.Services
                     }
                 });
 
+                // A drive that could not be tested is left out of the list and the average.
+                if (driveSpeed < 0) continue;
                 totalSpeed += driveSpeed;
                 testedCount++;
 
@@ -1043,8 +1048,8 @@ namespace iCleaner.Services
                 });
             }
 
-            // With no fixed drive tested, a fixed 450 MB/s is reported.
-            score.DiskSpeedMBs = testedCount > 0 ? Math.Round(totalSpeed / testedCount, 1) : 450.0;
+            // With no fixed drive tested, 0 is reported, which reads as "Nenhum teste".
+            score.DiskSpeedMBs = testedCount > 0 ? Math.Round(totalSpeed / testedCount, 1) : 0;
 
             score.Rating = score.CpuScore switch
             {

@@ -391,7 +391,7 @@ namespace iCleaner.Services
             return map;
         }
 
-        private static long ReadWmiLong(string wmiClass, string property)
+        internal static long ReadWmiLong(string wmiClass, string property)
         {
             try
             {

@@ -313,7 +313,13 @@ namespace iCleaner.Services
         {
             try
             {
-                using var resp = await _httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+                // A link on the panel's own scheme and host is fetched with the shared client and
+                // its token; a link elsewhere must be HTTPS and is fetched without the token.
+                var uri = new Uri(downloadUrl);
+                bool onPanel = Uri.Compare(uri, new Uri(_baseUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+                if (!onPanel && uri.Scheme != Uri.UriSchemeHttps) return false;
+                using var foreignClient = onPanel ? null : new HttpClient();
+                using var resp = await (foreignClient ?? _httpClient).GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode) return false;
 
                 var totalBytes = resp.Content.Headers.ContentLength;

@@ -787,7 +787,7 @@ namespace iCleaner.Services
                     };
                     // Winsock is reset before the IP stack. Both results are ignored, and a reboot
                     // may be needed for them to take effect.
-                    Process.Start(psi)?.WaitForExit(4000);
+                    using (var proc = Process.Start(psi)) proc?.WaitForExit(4000);
 
                     var psiIp = new ProcessStartInfo
                     {
@@ -796,7 +796,7 @@ namespace iCleaner.Services
                         UseShellExecute = false,
                         CreateNoWindow = true
                     };
-                    Process.Start(psiIp)?.WaitForExit(4000);
+                    using (var procIp = Process.Start(psiIp)) procIp?.WaitForExit(4000);
 
                     return (true, "Winsock e pilha TCP/IP resetados! Recomenda-se reiniciar o computador se persistirem erros.");
                 }
@@ -990,14 +990,14 @@ namespace iCleaner.Services
                         if (elapsedSec >= 5.5) break;
                     }
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     return;
                 }
-                catch
+                catch (Exception) when (totalDownloadBytes > 0)
                 {
-                    // If the download fails before any data arrives, assume a nominal 15 MB transfer
-                    if (totalDownloadBytes == 0) totalDownloadBytes = 15_000_000;
+                    // A failure after data arrived keeps what was measured; one before any data,
+                    // such as a timeout or an error status, ends the test as interrupted.
                 }
 
                 downSw.Stop();
@@ -1040,25 +1040,27 @@ namespace iCleaner.Services
                             reportProgress(model);
                         }
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
                     {
                         return;
                     }
                     catch
                     {
-                        // A failed post that is not a cancellation ends the upload phase, and
-                        // whatever was counted so far is kept.
+                        // A failed post that is not the user's cancel, the shared client's
+                        // timeout included, ends the upload phase, and whatever was counted so
+                        // far is kept.
                         break;
                     }
                 }
 
                 upSw.Stop();
+                // An upload that no post completed has no measurement and keeps the "--" display.
                 double finalUpMbps = totalUploadBytes > 0 
                     ? Math.Max(1.0, (totalUploadBytes * 8.0) / (Math.Max(0.5, upSw.Elapsed.TotalSeconds) * 1000000.0))
-                    : Math.Round(finalDownMbps * 0.45, 1); // Typical Ethernet upload ratio if CDN blocked
+                    : 0;
 
                 model.UploadMbps = Math.Round(finalUpMbps, 1);
-                model.UploadDisplay = $"{model.UploadMbps:0.#} Mbps";
+                model.UploadDisplay = totalUploadBytes > 0 ? $"{model.UploadMbps:0.#} Mbps" : "-- Mbps";
 
                 // ── PHASE 4: SETTLE & COMPLETE ──
                 model.ProgressPercent = 100;

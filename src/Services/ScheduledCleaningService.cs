@@ -30,6 +30,7 @@ namespace iCleaner.Services
         private readonly SystemToolsService _toolsService;
         private readonly IcleanerApiService _apiService;
         private bool _isExecuting = false;
+        private readonly object _executionLock = new();
 
         public ScheduledCleaningSettings Settings { get; private set; }
 
@@ -120,9 +121,10 @@ namespace iCleaner.Services
         }
 
         /// <summary>
-        /// Returns the configured time today if it has not passed yet. Otherwise it adds 1, 3 or 7
-        /// days. Any frequency other than the two matched strings counts as weekly. For "14:30" at
-        /// 15:00 on a daily schedule, the result is tomorrow at 14:30.
+        /// Returns the configured time today if it has not passed yet and no run happened today.
+        /// Otherwise it adds 1, 3 or 7 days. Any frequency other than the two matched strings
+        /// counts as weekly. For "14:30" at 15:00 on a daily schedule, the result is tomorrow at
+        /// 14:30; a weekly run at 09:00 for "12:00" gives 12:00 seven days later.
         /// </summary>
         private DateTime CalculateNextRun(ScheduledCleaningSettings s)
         {
@@ -138,17 +140,18 @@ namespace iCleaner.Services
             }
 
             DateTime nextDate = DateTime.Today.AddHours(hour).AddMinutes(minute);
+            bool laterToday = nextDate > DateTime.Now && s.LastRun?.Date != DateTime.Today;
             if (s.Frequency == "Diário")
             {
-                return nextDate > DateTime.Now ? nextDate : nextDate.AddDays(1);
+                return laterToday ? nextDate : nextDate.AddDays(1);
             }
             else if (s.Frequency == "A cada 3 dias")
             {
-                return nextDate > DateTime.Now ? nextDate : nextDate.AddDays(3);
+                return laterToday ? nextDate : nextDate.AddDays(3);
             }
             else
             {
-                return nextDate > DateTime.Now ? nextDate : nextDate.AddDays(7);
+                return laterToday ? nextDate : nextDate.AddDays(7);
             }
         }
 
@@ -173,10 +176,13 @@ namespace iCleaner.Services
 
         public async Task<long> ExecuteAutomaticCleaningAsync(string executionType = "scheduled_automatic")
         {
-            // The check and the set of _isExecuting are not atomic. A timer tick and a manual call
-            // that arrive at the same moment can both get past this line.
-            if (_isExecuting) return 0;
-            _isExecuting = true;
+            // The check and the set of _isExecuting happen under one lock, so of a timer tick and
+            // a manual call that arrive at the same moment only one gets past this line.
+            lock (_executionLock)
+            {
+                if (_isExecuting) return 0;
+                _isExecuting = true;
+            }
 
             try
             {
@@ -216,8 +222,14 @@ namespace iCleaner.Services
                 long bytesFreedRam = 0;
                 if (Settings.OptimizeRam)
                 {
-                    var ramResult = await _toolsService.OptimizeRamAsync();
-                    bytesFreedRam = ramResult.Item1;
+                    // A failing RAM optimisation frees nothing and, like a failing rule, does not
+                    // stop the run from being counted and rescheduled.
+                    try
+                    {
+                        var ramResult = await _toolsService.OptimizeRamAsync();
+                        bytesFreedRam = ramResult.Item1;
+                    }
+                    catch { }
                 }
 
                 sw.Stop();

@@ -67,8 +67,11 @@ public sealed class SensorMonitor : IDisposable
         if (!_open) return;
         try
         {
-            foreach (var hw in _computer.Hardware)
-                Walk(hw);
+            // One refresh at a time: a UI timer tick can arrive while the first refresh from
+            // OpenAsync still runs on the pool thread, and _index is not thread-safe.
+            lock (_index)
+                foreach (var hw in _computer.Hardware)
+                    Walk(hw);
         }
         catch { }
     }

@@ -349,8 +349,10 @@ namespace iCleaner.Services
             // The minute-level stamp, such as 20240315_1430, keeps successive reports from
             // overwriting each other. Two reports made in the same minute for the same computer
             // still share a name, and the second replaces the first. The name uses the client
-            // computer name, not the hardware one.
-            string fileName = $"Laudo_Tecnico_iCleanerPRO_{c.ComputerName}_{DateTime.Now:yyyyMMdd_HHmm}.html";
+            // computer name, not the hardware one, with characters a file name cannot hold
+            // (separators, a colon) turned into "_", so the file stays in the desktop folder.
+            string safeComputerName = string.Join("_", (c.ComputerName ?? "").Split(Path.GetInvalidFileNameChars()));
+            string fileName = $"Laudo_Tecnico_iCleanerPRO_{safeComputerName}_{DateTime.Now:yyyyMMdd_HHmm}.html";
             
             // The report always goes to the current user's desktop folder, which is resolved at
             // call time.

@@ -17,6 +17,7 @@ namespace iCleaner.Services
         private nint _hwnd = nint.Zero;
         private nint _hIcon = nint.Zero;
         private System.Drawing.Icon? _managedIcon;
+        private nint _extractedIcon = nint.Zero;
 
         private bool _isAdded = false;
         private readonly Window _window;
@@ -167,12 +168,13 @@ namespace iCleaner.Services
                 string? exePath = Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule?.FileName;
                 if (!string.IsNullOrEmpty(exePath) && File.Exists(exePath))
                 {
-                    // ExtractIconEx creates icon handles that are not owned by _managedIcon, so
-                    // Remove never destroys them; the small icon is preferred because the tray
-                    // draws at 16x16.
+                    // ExtractIconEx creates icon handles that are not owned by _managedIcon; the
+                    // small icon is preferred because the tray draws at 16x16. The unused handle
+                    // is destroyed here and the kept one, in _extractedIcon, by Remove.
                     ExtractIconEx(exePath, 0, out nint large, out nint small, 1);
-                    if (small != nint.Zero) return small;
-                    if (large != nint.Zero) return large;
+                    if (small != nint.Zero && large != nint.Zero) DestroyIcon(large);
+                    _extractedIcon = small != nint.Zero ? small : large;
+                    if (_extractedIcon != nint.Zero) return _extractedIcon;
                 }
             }
             catch { /* Fallback de sistema */ }
@@ -271,6 +273,8 @@ namespace iCleaner.Services
             // been destroyed.
             _managedIcon?.Dispose();
             _managedIcon = null;
+            if (_extractedIcon != nint.Zero) DestroyIcon(_extractedIcon);
+            _extractedIcon = nint.Zero;
         }
 
         public void Dispose()

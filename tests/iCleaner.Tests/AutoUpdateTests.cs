@@ -35,4 +35,17 @@ public class AutoUpdateTests
             Assert.Empty(Directory.GetFileSystemEntries(temp.Path));
         }
     }
+
+    [Fact]
+    public async Task DownloadLinkOnAnotherHostOverPlainHttp_IsNotRequested()
+    {
+        using var temp = new TestFolder("TMPDIR");
+        using var other = new LoopbackServer(_ => (200, Encoding.UTF8.GetBytes("MZ instalador falso")));
+        using var panel = new LoopbackServer(_ => (200, Encoding.UTF8.GetBytes($"{{\"has_update\":true,\"latest_version\":\"9.9.9\",\"download_url\":\"{other.BaseUrl}setup.exe\",\"sha256_hash\":\"{new string('0', 64)}\"}}")));
+        var updater = new AutoUpdateService(new IcleanerApiService(panel.BaseUrl + "api"));
+
+        Assert.False(await updater.CheckAndApplyUpdateAsync(true));
+        Assert.Empty(other.Requests);
+        Assert.Empty(Directory.GetFileSystemEntries(temp.Path));
+    }
 }

@@ -63,15 +63,19 @@ public class CleaningTests
         var engine = new CleanEngineService();
         var db = new DatabaseService();
         var scheduled = new ScheduledCleaningService(engine, db, new SystemToolsService());
-        bool wasCleaningTemp = scheduled.Settings.CleanWindowsTemp;
+        var (wasCleaningTemp, frequency, time) = (scheduled.Settings.CleanWindowsTemp, scheduled.Settings.Frequency, scheduled.Settings.ScheduledTime);
         try
         {
             scheduled.Settings.CleanWindowsTemp = true;
+            scheduled.Settings.Frequency = "Semanal";
+            scheduled.Settings.ScheduledTime = "23:59";
             var junk = temp.File("old/report.tmp", new string('x', 500));
 
             await scheduled.ExecuteAutomaticCleaningAsync("manual_dashboard");
 
             Assert.False(File.Exists(junk));
+            // A run before the set hour still waits the whole week for the next one.
+            Assert.Equal(DateTime.Today.AddDays(7).AddHours(23).AddMinutes(59), scheduled.Settings.NextRun);
             var history = await db.GetHistoryAsync();
             Assert.Single(history);
             Assert.True(history[0].BytesFreed >= 500);
@@ -94,7 +98,7 @@ public class CleaningTests
         }
         finally
         {
-            scheduled.Settings.CleanWindowsTemp = wasCleaningTemp;
+            (scheduled.Settings.CleanWindowsTemp, scheduled.Settings.Frequency, scheduled.Settings.ScheduledTime) = (wasCleaningTemp, frequency, time);
             scheduled.SaveSettings(scheduled.Settings);
         }
     }
