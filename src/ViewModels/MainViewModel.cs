@@ -1775,9 +1775,9 @@ namespace iCleaner.ViewModels
                 OnPropertyChanged(nameof(SubTabTotalSizeFormatted));
 
                 CurrentActionTitle = "Análise Concluída (Nenhum item apagado)";
-                // The button text is read here while IsAnalyzing is still true, which the finally
-                // block clears afterwards. Read at that moment, CustomCleanRunButtonText returns
-                // "⏳ Aguarde...", not the idle label.
+                // IsAnalyzing is cleared before the button text is read, so the message names the
+                // clean button's idle label and not "⏳ Aguarde...".
+                IsAnalyzing = false;
                 StatusMessage = $"Análise concluída com êxito! {CleanRule.FormatBytes(totalBytes)} ({totalItems} itens) identificados. Nenhum item foi excluído ainda. Clique em '{CustomCleanRunButtonText}' para efetuar a limpeza.";
                 CurrentActionDetail = $"Pronto! Identificados {CleanRule.FormatBytes(totalBytes)} ({totalItems} itens). Para excluir e liberar espaço, clique no botão ao lado: '{CustomCleanRunButtonText}'.";
                 ProgressValue = 100;
@@ -2266,7 +2266,7 @@ namespace iCleaner.ViewModels
             // Any previous stress test is cancelled first, so only one of the CPU, RAM or disk
             // tests owns _stressCts at a time.
             StopStress();
-            _stressCts = new System.Threading.CancellationTokenSource();
+            var cts = _stressCts = new System.Threading.CancellationTokenSource();
             IsStressRunning = true;
             _stressType = "CPU";
             StressStatusText = "Teste de Stress de CPU ativo (100% em todos os núcleos)...";
@@ -2297,8 +2297,12 @@ namespace iCleaner.ViewModels
             catch { }
             finally
             {
-                IsStressRunning = false;
-                StressStatusText = "Teste de Stress finalizado.";
+                // A test cancelled because another one started leaves the new test's state alone.
+                if (cts == _stressCts)
+                {
+                    IsStressRunning = false;
+                    StressStatusText = "Teste de Stress finalizado.";
+                }
                 // Fire-and-forget reload puts temperatures back to measured values after the test
                 // ends or is cancelled.
                 _ = LoadHardwareInfoAsync(); // Restore baseline
@@ -2308,7 +2312,7 @@ namespace iCleaner.ViewModels
         private async Task StartRamStressAsync()
         {
             StopStress();
-            _stressCts = new System.Threading.CancellationTokenSource();
+            var cts = _stressCts = new System.Threading.CancellationTokenSource();
             IsStressRunning = true;
             _stressType = "RAM";
             StressStatusText = "Teste de Stress de Memória RAM ativo...";
@@ -2324,15 +2328,18 @@ namespace iCleaner.ViewModels
             catch { }
             finally
             {
-                IsStressRunning = false;
-                StressStatusText = "Teste de Stress finalizado.";
+                if (cts == _stressCts)
+                {
+                    IsStressRunning = false;
+                    StressStatusText = "Teste de Stress finalizado.";
+                }
             }
         }
 
         private async Task StartDiskStressAsync()
         {
             StopStress();
-            _stressCts = new System.Threading.CancellationTokenSource();
+            var cts = _stressCts = new System.Threading.CancellationTokenSource();
             IsStressRunning = true;
             _stressType = "DISCO";
 
@@ -2375,11 +2382,12 @@ namespace iCleaner.ViewModels
                     {
                         foreach (var disk in HardwareInfo.PhysicalDisks)
                         {
-                            if (targets.Any(t => disk.AssociatedDrives.Contains(t, StringComparison.OrdinalIgnoreCase)))
+                            if (disk.TemperatureC > 0 && targets.Any(t => disk.AssociatedDrives.Contains(t, StringComparison.OrdinalIgnoreCase)))
                             {
                                 // Displayed disk temperature rises 0.08 °C per progress callback
-                                // and is capped at 54 °C. It is only a display value;
-                                // LoadHardwareInfoAsync replaces it after the test.
+                                // and is capped at 54 °C; a disk with no reading keeps none. It is
+                                // only a display value; LoadHardwareInfoAsync replaces it after the
+                                // test.
                                 disk.TemperatureC = Math.Min(54.0, disk.TemperatureC + 0.08);
                             }
                         }
@@ -2389,8 +2397,11 @@ namespace iCleaner.ViewModels
             catch { }
             finally
             {
-                IsStressRunning = false;
-                StressStatusText = "Teste de Stress finalizado.";
+                if (cts == _stressCts)
+                {
+                    IsStressRunning = false;
+                    StressStatusText = "Teste de Stress finalizado.";
+                }
                 _ = LoadHardwareInfoAsync();
             }
         }
@@ -3023,13 +3034,13 @@ namespace iCleaner.ViewModels
         {
             try
             {
+                string? selectedLetter = SelectedMaintenanceDrive?.DriveLetter;
                 var drives = _diskService.GetLocalFixedDrives();
                 MaintenanceDrives.Clear();
                 foreach (var d in drives) MaintenanceDrives.Add(d);
-                // The selection is kept across reloads, but SelectedMaintenanceDrive still points
-                // to the old item instance after Clear.
-                if (MaintenanceDrives.Count > 0 && SelectedMaintenanceDrive == null)
-                    SelectedMaintenanceDrive = MaintenanceDrives[0];
+                // The selection is kept across reloads by drive letter, on the reloaded item, and
+                // falls back to the first drive.
+                SelectedMaintenanceDrive = MaintenanceDrives.FirstOrDefault(d => d.DriveLetter == selectedLetter) ?? MaintenanceDrives.FirstOrDefault();
             }
             catch { }
         }
@@ -3145,7 +3156,7 @@ namespace iCleaner.ViewModels
                     DiskOperationLog += msg + "\n";
                 });
                 DiskOperationLog = log;
-                DiskStatusMessage = $"{opName} concluída com sucesso!";
+                DiskStatusMessage = success ? $"{opName} concluída com sucesso!" : $"{opName} finalizada com observações.";
             }
             catch (Exception ex)
             {
@@ -3170,7 +3181,7 @@ namespace iCleaner.ViewModels
                     DiskOperationLog += msg + "\n";
                 });
                 DiskOperationLog = log;
-                DiskStatusMessage = "Análise de fragmentação concluída!";
+                DiskStatusMessage = success ? "Análise de fragmentação concluída!" : "Análise de fragmentação finalizada com observações.";
             }
             catch (Exception ex)
             {
