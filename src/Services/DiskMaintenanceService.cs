@@ -430,10 +430,11 @@ namespace iCleaner.Services
                     // Analysis waits at most 120000 ms, which is 2 minutes; one still running then,
                     // or one that ends with an error code, is not reported as done.
                     bool analyzed = process.WaitForExit(120000) && process.ExitCode == 0;
+                    string outcome = analyzed ? "Análise de fragmentação concluída!" : "Análise de fragmentação não concluída.";
 
                     sb.AppendLine($"\n----------------------------------------------------------");
-                    sb.AppendLine(analyzed ? "Análise de fragmentação concluída!" : "Análise de fragmentação não concluída.");
-                    onProgress?.Invoke(analyzed ? "Análise de fragmentação concluída!" : "Análise de fragmentação não concluída.");
+                    sb.AppendLine(outcome);
+                    onProgress?.Invoke(outcome);
 
                     return (analyzed, sb.ToString());
                 }
