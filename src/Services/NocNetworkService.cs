@@ -149,7 +149,7 @@ namespace iCleaner.Services
                     .ToList();
 
                 // Filter physical connections (Wi-Fi or Ethernet), excluding virtual/VPN adapters like Radmin VPN (26.x.x.x)
-                var activeNics = interfaces
+                var activeNic = interfaces
                     .Where(nic => !IsVirtualAdapter(nic))
                     .Where(nic => 
                     {
@@ -165,7 +165,7 @@ namespace iCleaner.Services
                     })
                     .FirstOrDefault();
 
-                if (activeNics != null) return activeNics;
+                if (activeNic != null) return activeNic;
 
                 // Prefer any physical Wi-Fi adapter
                 var wifiNic = interfaces
@@ -212,9 +212,9 @@ namespace iCleaner.Services
             return await Task.Run(async () =>
             {
                 var overview = new NocOverviewInfo();
-                var interface_ = GetPrimaryInterface();
+                var primaryInterface = GetPrimaryInterface();
 
-                if (interface_ == null)
+                if (primaryInterface == null)
                 {
                     overview.IsConnected = false;
                     overview.StatusBadge = "DESCONECTADO";
@@ -223,10 +223,10 @@ namespace iCleaner.Services
                     return overview;
                 }
 
-                overview.ActiveAdapterName = interface_.Description;
-                overview.MacAddress = FormatMacAddress(interface_.GetPhysicalAddress().ToString());
+                overview.ActiveAdapterName = primaryInterface.Description;
+                overview.MacAddress = FormatMacAddress(primaryInterface.GetPhysicalAddress().ToString());
                 
-                long speedBps = interface_.Speed;
+                long speedBps = primaryInterface.Speed;
                 if (speedBps > 0)
                 {
                     // For example, 2,500,000,000 bps shows as "2.5 Gbps", and 100,000,000 bps as
@@ -237,14 +237,14 @@ namespace iCleaner.Services
                         overview.LinkSpeed = $"{speedBps / 1_000_000.0:0} Mbps";
                 }
 
-                bool isWifi = interface_.NetworkInterfaceType == NetworkInterfaceType.Wireless80211;
+                bool isWifi = primaryInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211;
                 overview.IsWifi = isWifi;
                 overview.ConnectionType = isWifi ? "Wi-Fi (Sem Fio)" : "Cabo Ethernet (LAN)";
 
                 // IP configuration
                 try
                 {
-                    var props = interface_.GetIPProperties();
+                    var props = primaryInterface.GetIPProperties();
 
                     // IPv4
                     var ipv4 = props.UnicastAddresses

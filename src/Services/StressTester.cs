@@ -155,13 +155,13 @@ public sealed class StressTester
 
             if (blocks.Count == 0) return; // nada alocado, sem trabalho
 
-            ulong passto = 0;
+            ulong pass = 0;
             while (!token.IsCancellationRequested)
             {
-                passto++;
+                pass++;
                 // Passes use different seeds, so a cell that keeps its old value fails the check
                 // on the next pass.
-                long seed = (long)passto * -7046029254386353131L; // ~distinto por passagem
+                long seed = (long)pass * -7046029254386353131L; // ~distinto por passagem
 
                 // ESCRITA: seed XOR índice
                 foreach (var blk in blocks)
