@@ -17,7 +17,7 @@ namespace iCleaner.Models
         /// <summary>
         /// Formatting is shared with CleanRule so sizes read the same across every screen.
         /// </summary>
-        public string FormattedBytesFreed => Models.CleanRule.FormatBytes(BytesFreed);
+        public string FormattedBytesFreed => CleanRule.FormatBytes(BytesFreed);
         /// <summary>
         /// The fixed day/month/year pattern ignores the current culture.
         /// </summary>

@@ -18,12 +18,12 @@ namespace iCleaner.Models
         /// instead of dividing by zero.
         /// </summary>
         public double UsedPercentage => TotalBytes > 0 ? (double)(TotalBytes - FreeBytes) / TotalBytes * 100.0 : 0;
-        public string TotalFormatted => Models.CleanRule.FormatBytes(TotalBytes);
-        public string FreeFormatted => Models.CleanRule.FormatBytes(FreeBytes);
+        public string TotalFormatted => CleanRule.FormatBytes(TotalBytes);
+        public string FreeFormatted => CleanRule.FormatBytes(FreeBytes);
         /// <summary>
         /// This can be negative if FreeBytes ever exceeds TotalBytes, since nothing here clamps it.
         /// </summary>
-        public string UsedFormatted => Models.CleanRule.FormatBytes(TotalBytes - FreeBytes);
+        public string UsedFormatted => CleanRule.FormatBytes(TotalBytes - FreeBytes);
 
         public string MediaTypeDisplay =>
             IsSSD ? "Unidade SSD / NVMe (Estado Sólido)" : "Disco Rígido Mecânico (HDD)";

@@ -436,7 +436,7 @@ namespace iCleaner.Services
                     {
                         // The buffer holds returnLength / size whole records; relationship 0
                         // records count physical cores.
-                        int count = (int)((long)returnLength / size);
+                        int count = (int)(returnLength / size);
                         int physicalCoreCount = 0;
 
                         for (int i = 0; i < count; i++)
