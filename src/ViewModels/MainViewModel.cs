@@ -342,7 +342,7 @@ namespace iCleaner.ViewModels
             {
                 if (IsAnalyzing) return "⏳ Analisando...";
                 if (IsCleaning) return "⏳ Aguarde...";
-                return CustomCleanSubTabIndex == 2 ? "🔍 Procurar Erros" : "🔍 Analisar";
+                return IsSubTabRegistry ? "🔍 Procurar Erros" : "🔍 Analisar";
             }
         }
 
@@ -352,7 +352,7 @@ namespace iCleaner.ViewModels
             {
                 if (IsCleaning) return "🧹 Limpando...";
                 if (IsAnalyzing) return "⏳ Aguarde...";
-                return CustomCleanSubTabIndex == 2 ? "⚡ Corrigir Erros Selecionados" : "⚡ Limpar Agora";
+                return IsSubTabRegistry ? "⚡ Corrigir Erros Selecionados" : "⚡ Limpar Agora";
             }
         }
 
@@ -2188,7 +2188,7 @@ namespace iCleaner.ViewModels
                 {
                     // Live sensor polling is skipped during busy operations and basic stress
                     // tests, whose callbacks already push temperatures.
-                    if (SelectedTabIndex == 8 && !IsBusy && !IsStressRunning)
+                    if (IsHardwareTab && !IsBusy && !IsStressRunning)
                     {
                         // Silently update live temperatures without triggering full loading states
                         await UpdateSensorsInPlaceAsync();
@@ -2615,7 +2615,7 @@ namespace iCleaner.ViewModels
                 {
                     // Ticks are skipped while another NOC action holds IsNocBusy, so pings do not
                     // overlap a running diagnostic.
-                    if (SelectedTabIndex == 10 && !IsNocBusy)
+                    if (IsNocTab && !IsNocBusy)
                     {
                         _nocService.UpdateLiveTraffic(NocTraffic);
                         _nocPingCounter++;
