@@ -1521,6 +1521,12 @@ namespace iCleaner.ViewModels
             LifetimeFreedString = CleanRule.FormatBytes(stats.TotalFreedBytes);
         }
 
+        /// <summary>
+        /// The rules the 1-click fix cleans and the health scan measures: the selected System and
+        /// CleanMgr rules.
+        /// </summary>
+        private IEnumerable<CleanRule> OneClickFixRules => Rules.Where(r => (r.Category == RuleCategory.System || r.Category == RuleCategory.CleanMgr) && r.IsSelected);
+
         private async Task RunHealthScanAsync()
         {
             IsBusy = true;
@@ -1529,10 +1535,10 @@ namespace iCleaner.ViewModels
 
             try
             {
-                // 1. Junk measured by the selected System and CleanMgr rules, the ones the
-                // 1-click fix cleans; privacy items are what the browser rules find.
+                // 1. Junk measured by the rules the 1-click fix cleans; privacy items are what the
+                // browser rules find.
                 long junk = 0;
-                foreach (var rule in Rules.Where(r => (r.Category == RuleCategory.System || r.Category == RuleCategory.CleanMgr) && r.IsSelected))
+                foreach (var rule in OneClickFixRules)
                     junk += (await _cleanEngine.ScanRuleAsync(rule, null)).Bytes;
                 ProgressValue = 50;
 
@@ -1581,7 +1587,7 @@ namespace iCleaner.ViewModels
                 int itemsCleaned = 0;
                 // Only selected System and CleanMgr rules run here; browser and registry rules are
                 // excluded from the one-click fix.
-                var rules = Rules.Where(r => (r.Category == RuleCategory.System || r.Category == RuleCategory.CleanMgr) && r.IsSelected).ToList();
+                var rules = OneClickFixRules.ToList();
                 foreach (var rule in rules)
                 {
                     var result = await _cleanEngine.CleanRuleAsync(rule, msg => StatusMessage = msg);
